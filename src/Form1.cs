@@ -31,6 +31,7 @@ namespace garnovex
         #endregion
         public Form1()
         {
+            InitializeComponent();
             // Runs in the constructor, and UpdateSoft exits the process on every path that does
             // not throw, so the form is normally never shown.
             ErrLogPost("auto");

@@ -4,7 +4,7 @@
 Usage: log-service.py CERT KEY OUT. Listens on 127.0.0.1 on a free port and prints that port;
 garnovex reaches it through http_proxy. It answers each CONNECT, speaks TLS with CERT and KEY,
 appends the body of each POST, one line, to OUT, and answers 200."""
-import socket, socketserver, ssl, sys
+import socketserver, ssl, sys
 
 cert, key, out = sys.argv[1:4]
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)

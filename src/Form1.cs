@@ -99,6 +99,8 @@ namespace garnovex
                 req.ContentLength = bs.Length;
                 Stream reqStream = req.GetRequestStream();
                 reqStream.Write(bs, 0, bs.Length);
+                reqStream.Close();
+                req.GetResponse().Close();
             }
             catch (Exception)
             {

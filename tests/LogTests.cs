@@ -13,7 +13,7 @@ namespace garnovex.Tests
 {
     public class LogTests
     {
-        // Points Form1.siteurl at a listener on 127.0.0.1 and returns the body that ErrLogPost sends.
+        // Points Form1.siteurl at a listener on 127.0.0.1 that answers 200, and returns the body that ErrLogPost sends.
         static string Received(string setups, string poststr = "")
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -34,6 +34,8 @@ namespace garnovex.Tests
                 }
                 var body = new char[length];
                 reader.ReadBlock(body, 0, length);
+                byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\n\r\n");
+                client.GetStream().Write(answer, 0, answer.Length);
                 post.Wait();
                 listener.Stop();
                 return new string(body);

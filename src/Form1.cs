@@ -303,18 +303,18 @@ namespace garnovex
         {
             double winVer = GetWinVer();
             string Vlink = "";
-            string Clink = "kb4019990";
+            string Clink = "kb4019990/";
             try
             {
                 // Example: Windows 7 (6.1) on a 64-bit system gives
                 // "kb4019990/win7/x64/kb4019990.msu". DownloadDll appends this to UpUrl.
                 if (winVer == 6.1)
                 {
-                    Clink += "/win7/";
+                    Clink += "win7/";
                 }
                 else if (winVer > 6.10 & winVer < 7)
                 {
-                    Clink += "/win8/";
+                    Clink += "win8/";
                 }
                 bool Is64 = Environment.Is64BitOperatingSystem;
                 if (Is64)

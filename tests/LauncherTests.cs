@@ -10,7 +10,7 @@ namespace garnovex.Tests
     {
         static readonly string Built = Path.GetDirectoryName(typeof(LauncherTests).Assembly.Location);
         static readonly string Start = Path.GetFullPath(Path.Combine(Built, "../../../../stubs/start"));
-        const string Patch = @"^AutoUpdater\.zaltafen\.exe null https://soft\.ocrsoft\.example/dll/kb4019990(/win7/|/win8/|)x64/kb4019990\.msu true\n$";
+        const string Patch = @"^AutoUpdater\.zaltafen\.exe null https://soft\.ocrsoft\.example/dll/kb4019990/(win7/|win8/|)x64/kb4019990\.msu true\n$";
 
         static string Run(string program, string arguments)
         {

@@ -81,10 +81,9 @@ namespace garnovex
                 // Line breaks become spaces so the value stays on a single line.
                 poststr = Regex.Replace(poststr, "\n", " ");
                 poststr = Regex.Replace(poststr, "\r", " ");
-                int poststrlength = poststr.Length;
                 // Values of 1007 characters or more are cut to their first 1000; 1001 to 1006
                 // characters pass whole. A 1200-character trace is sent as 1000.
-                if (poststrlength > 1006)
+                if (poststr.Length > 1006)
                 {
                     poststr = poststr.Substring(0, 1000);
                 }
@@ -255,8 +254,7 @@ namespace garnovex
             {
                 // The 64-bit build "bridatra_x64.exe" is chosen by the operating system's bitness,
                 // not by this process's bitness.
-                bool Is64 = Environment.Is64BitOperatingSystem;
-                if (Is64)
+                if (Environment.Is64BitOperatingSystem)
                 {
                     Process.Start(ocrexe + "_x64.exe");
                     Environment.Exit(0);
@@ -285,8 +283,7 @@ namespace garnovex
                 int Minor = Environment.OSVersion.Version.Minor;
                 // Built as "Major.Minor" and parsed with the invariant culture so '.' is the
                 // decimal point in any locale, e.g. 6 and 1 give 6.1. Stays 1 if parsing fails.
-                string var = Major + "." + Minor;
-                winVer = double.Parse(var, CultureInfo.InvariantCulture);
+                winVer = double.Parse(Major + "." + Minor, CultureInfo.InvariantCulture);
             }
             catch (Exception ex)
             {
@@ -316,8 +313,7 @@ namespace garnovex
                 {
                     Clink += "win8/";
                 }
-                bool Is64 = Environment.Is64BitOperatingSystem;
-                if (Is64)
+                if (Environment.Is64BitOperatingSystem)
                 {
                     Vlink = Clink + "x64/" + NewFile;
                 }

@@ -77,7 +77,7 @@ namespace garnovex
             // Every failure is swallowed, so logging never stops the launch sequence.
             try
             {
-                string var = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 // Line breaks become spaces so the value stays on a single line.
                 poststr = Regex.Replace(poststr, "\n", " ");
                 poststr = Regex.Replace(poststr, "\r", " ");
@@ -89,7 +89,7 @@ namespace garnovex
                 }
                 // The body is "setups=ok&value=<assembly version>&v=<text>", so the first argument
                 // is the form key that the log service receives.
-                byte[] bs = Encoding.UTF8.GetBytes(setups + "=ok&value=" + var + "&v=" + poststr);
+                byte[] bs = Encoding.UTF8.GetBytes(setups + "=ok&value=" + version + "&v=" + poststr);
                 HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(LogUrl);
                 ServicePointManager.DefaultConnectionLimit = 50;
                 req.Method = "POST";
@@ -309,7 +309,7 @@ namespace garnovex
                 {
                     Clink += "win7/";
                 }
-                else if (winVer > 6.10 & winVer < 7)
+                else if (winVer > 6.1 & winVer < 7)
                 {
                     Clink += "win8/";
                 }
